@@ -28,14 +28,13 @@ namespace QA.Allure.NUnitAdapter
         protected static void Log(string message)
         {
             var guid = Guid.NewGuid().ToString();
-            Allure lifecycle = Allure.Lifecycle;
-            string testId = TestId;
-            string uuid = guid;
-            StepResult stepResult = new StepResult();
-            stepResult.Name = message;
-            stepResult.Status = Status.Passed;
-            stepResult.Stage = Stage.Finished;
-            lifecycle.StartStep(testId, uuid, stepResult).StopStep(guid);
+            var stepResult = new StepResult
+            {
+                Name = message,
+                Status = Status.Passed,
+                Stage = Stage.Finished
+            };
+            Allure.Lifecycle.StartStep(TestId, guid, stepResult).StopStep(guid);
         }
 
         /// <summary>
@@ -53,12 +52,7 @@ namespace QA.Allure.NUnitAdapter
         protected static T Step<T>(string name, Func<T> function)
         {
             var guid = Guid.NewGuid().ToString();
-            Allure lifecycle = Allure.Lifecycle;
-            string testId = TestId;
-            string uuid = guid;
-            StepResult step = new StepResult();
-            step.Name = name;
-            lifecycle.StartStep(testId, uuid, step);
+            Allure.Lifecycle.StartStep(TestId, guid, new StepResult { Name = name });
 
             // On failure the step is updated but never stopped, and the exception is rethrown so
             // NUnit still sees it.
@@ -76,7 +70,7 @@ namespace QA.Allure.NUnitAdapter
                     stepResult.Status = Status.Failed;
                     stepResult.Stage = Stage.Finished;
                     stepResult.StatusDetails.Trace = TestContext.CurrentContext.Result.StackTrace;
-                    stepResult.StatusDetails.Message = "NUnit.Framework.Exceptions.AssertionException: " + string.Format("{0}", TestContext.CurrentContext.Result.Message);
+                    stepResult.StatusDetails.Message = string.Format("NUnit.Framework.Exceptions.AssertionException: {0}", TestContext.CurrentContext.Result.Message);
                 });
                 throw;
             }
