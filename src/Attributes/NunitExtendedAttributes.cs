@@ -14,11 +14,12 @@ namespace QA.Allure.NUnitAdapter.Attributes
     [AttributeUsage(AttributeTargets.Method)]
     public class TestTitleAttribute : TestAttribute, ITestAction
     {
+        private readonly string _title;
+
         /// <summary>
         /// One instance of this attribute serves the method, so this field holds whatever the most
         /// recent BeforeTest wrote.
         /// </summary>
-        private readonly string _title;
         private TestResult _testResult;
 
         public ActionTargets Targets
