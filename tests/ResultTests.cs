@@ -29,6 +29,23 @@ namespace QA.Allure.NUnitAdapter.Tests
         public void Counts(int count)
         {
         }
+
+        [TestTitle("Greets"), TestCase(null)]
+        public void Greets(string name)
+        {
+        }
+
+        [TestTitle("Ignored")]
+        public void Ignored()
+        {
+            Assert.Ignore("ignored");
+        }
+
+        [TestTitle("Assumes")]
+        public void Assumes()
+        {
+            Assume.That(false);
+        }
     }
 
     public class ResultTests
@@ -62,6 +79,7 @@ namespace QA.Allure.NUnitAdapter.Tests
             Assert.That((string)result["status"], Is.EqualTo("passed"));
             Assert.That(result["parameters"].ToString(Newtonsoft.Json.Formatting.None), Is.EqualTo("[{\"name\":\"Int32 count\",\"value\":\"3\"}]"));
             Assert.That((long)result["stop"], Is.GreaterThanOrEqualTo((long)result["start"]));
+            Assert.That(_run.Results["Greets(null)"]["parameters"].ToString(Newtonsoft.Json.Formatting.None), Is.EqualTo("[{\"name\":\"String name\",\"value\":\"null\"}]"));
         }
 
         [Test]
@@ -77,6 +95,8 @@ namespace QA.Allure.NUnitAdapter.Tests
             Assert.That((string)broken["status"], Is.EqualTo("broken"));
             Assert.That((string)broken["statusDetails"]["message"], Does.Contain("InvalidOperationException : broken"));
             Assert.That((string)broken["statusDetails"]["trace"], Does.Contain("Breaks"));
+            Assert.That((string)_run.Results["Ignored"]["status"], Is.EqualTo("skipped"));
+            Assert.That((string)_run.Results["Assumes"]["status"], Is.EqualTo("skipped"));
         }
     }
 }

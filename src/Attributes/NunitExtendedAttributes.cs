@@ -16,12 +16,6 @@ namespace QA.Allure.NUnitAdapter.Attributes
     {
         private readonly string _title;
 
-        /// <summary>
-        /// One instance of this attribute serves the method, so this field holds whatever the most
-        /// recent BeforeTest wrote.
-        /// </summary>
-        private TestResult _testResult;
-
         public ActionTargets Targets
         {
             get { return ActionTargets.Test; }
@@ -37,7 +31,9 @@ namespace QA.Allure.NUnitAdapter.Attributes
             // The same id is used as both Uuid and HistoryId, so history is matched by the NUnit
             // test id.
             string uuid = NameGenerator.GenerateTestId(test);
-            _testResult = new TestResult
+            // One instance of this attribute serves every case of the method, which may run in
+            // parallel, so the result is kept in a local and not in a field.
+            var testResult = new TestResult
             {
                 Name = _title,
                 Uuid = uuid,
@@ -49,28 +45,28 @@ namespace QA.Allure.NUnitAdapter.Attributes
             var parameterInfos = test.Method.GetParameters();
             var realArguments = test.Arguments;
             // Assumes test.Arguments has at least as many entries as the method has parameters. A
-            // null argument throws on ToString.
+            // null argument is shown as "null", as NUnit names the case.
             for (int i = 0; i < parameterInfos.Length; i++)
             {
-                _testResult.Parameters.Add(
+                testResult.Parameters.Add(
                     new Parameter
                     {
                         Name = string.Format("{0} {1}", parameterInfos[i].ParameterType.Name, parameterInfos[i].ParameterInfo.Name),
-                        Value = realArguments[i].ToString()
+                        Value = (realArguments[i] ?? "null").ToString()
                     }
                 );
             }
 
-            // The case must be started before the update steps, which edit _testResult in place
+            // The case must be started before the update steps, which edit testResult in place
             // and return the lifecycle for chaining.
             Allure.Lifecycle
-                .StartTestCase(GetParentSuiteId(test), _testResult)
-                .UpdateOwnerAttribute(_testResult, test)
-                .UpdateDescriptionAttribute(_testResult, test)
-                .UpdateSeverityAttribute(_testResult, test)
-                .UpdateTagAttribute(_testResult, test)
-                .UpdateLinkAttribute(_testResult, test)
-                .UpdateLabelAttribute(_testResult, test);
+                .StartTestCase(GetParentSuiteId(test), testResult)
+                .UpdateOwnerAttribute(testResult, test)
+                .UpdateDescriptionAttribute(testResult, test)
+                .UpdateSeverityAttribute(testResult, test)
+                .UpdateTagAttribute(testResult, test)
+                .UpdateLinkAttribute(testResult, test)
+                .UpdateLabelAttribute(testResult, test);
         }
 
         public void AfterTest(ITest test)
@@ -96,9 +92,11 @@ namespace QA.Allure.NUnitAdapter.Attributes
             }
             else
             {
+                // An ignored or inconclusive test, such as a failed assumption, is Skipped.
+                var outcome = TestContext.CurrentContext.Result.Outcome.Status;
                 Allure.Lifecycle.UpdateTestCase(uuid, testResult =>
                 {
-                    testResult.Status = Status.Passed;
+                    testResult.Status = outcome == TestStatus.Skipped || outcome == TestStatus.Inconclusive ? Status.Skipped : Status.Passed;
                     testResult.Stage = Stage.Finished;
                 });
             }

@@ -2,7 +2,7 @@ namespace QA.Allure.Models
 {
     public enum Status
     {
-        Passed, Failed, Broken
+        Passed, Failed, Broken, Skipped
     }
 
     public enum Stage
