@@ -74,15 +74,16 @@ namespace QA.Allure.NUnitAdapter
                 });
                 throw;
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-                // Any other exception marks the step Broken.
+                // Any other exception marks the step Broken. NUnit has not recorded it yet, so its
+                // details come from the caught exception.
                 Allure.Lifecycle.UpdateStep(guid, stepResult =>
                 {
                     stepResult.Status = Status.Broken;
                     stepResult.Stage = Stage.Finished;
-                    stepResult.StatusDetails.Trace = TestContext.CurrentContext.Result.StackTrace;
-                    stepResult.StatusDetails.Message = TestContext.CurrentContext.Result.Message;
+                    stepResult.StatusDetails.Trace = exception.StackTrace;
+                    stepResult.StatusDetails.Message = exception.Message;
                 });
                 throw;
             }
@@ -105,8 +106,7 @@ namespace QA.Allure.NUnitAdapter
 
         protected static void AddTextAttachment(string name, string text, string extension)
         {
-            // Text is encoded as ASCII, so non-ASCII characters are not kept as written.
-            Allure.Lifecycle.AddAttachment(name, Encoding.ASCII.GetBytes(text), extension);
+            Allure.Lifecycle.AddAttachment(name, Encoding.UTF8.GetBytes(text), extension);
         }
 
         protected static void AddScreenDiff(string expected, string actual, string diff)
